@@ -1,0 +1,6 @@
+namespace Seltalin.Cad.Service.Rhino;
+
+public interface ICadCapabilityAvailability
+{
+    bool IsCapabilityAvailable(string name);
+}

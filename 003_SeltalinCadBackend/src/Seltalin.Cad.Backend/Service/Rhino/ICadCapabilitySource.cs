@@ -1,0 +1,6 @@
+namespace Seltalin.Cad.Service.Rhino;
+
+public interface ICadCapabilitySource
+{
+    IEnumerable<CadCapability> DiscoverCapabilities();
+}
