@@ -49,11 +49,11 @@ public sealed class ImageEditCommandApi
         {
             var absentRequest = new ImageEditRequestEnvelope(
                 operation,
-                endpoint: null,
+                Endpoint: null,
                 string.Empty,
-                image: null,
-                prompt: "",
-                options: new Dictionary<string, string>());
+                Image: null,
+                Prompt: "",
+                Options: new Dictionary<string, string>());
             return Serialize(await _service.ExecuteAsync(absentRequest, cancellationToken));
         }
 
