@@ -18,9 +18,6 @@ public sealed class PromptRegistry
     {
     }
 
-    public void Register(string name, string description, Func<Dictionary<string, string>, string> render) =>
-        _prompts[name] = (description, render);
-
     public IEnumerable<object> ListPrompts() =>
         _prompts.Select(pair => (object)new { name = pair.Key, description = pair.Value.Description }).ToList();
 

@@ -16,8 +16,6 @@ public sealed class ResourceRegistry
     {
     }
 
-    public void Register(IResourceProvider provider) => _providers.Add(provider);
-
     public IEnumerable<object> ListResources() => _providers.SelectMany(provider => provider.ListResources()).ToList();
 
     public ResourceContent ReadResource(string uri) =>

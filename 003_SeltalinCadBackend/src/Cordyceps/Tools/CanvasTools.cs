@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 namespace Cordyceps.Tools;
 
 /// <summary>
-/// The gh_canvas tool: views the active Grasshopper canvas.
+/// The gh_canvas tool.
 /// </summary>
 [McpServerToolType]
 public sealed class CanvasTools
@@ -17,37 +17,14 @@ public sealed class CanvasTools
         _context = context ?? throw new ArgumentNullException(nameof(context));
     }
 
+    /// <summary>
+    /// Canvas view requests are answered by the capability adapter from the
+    /// active canvas; every other action is refused here.
+    /// </summary>
     [McpServerTool]
     public object GhCanvas(string action, double? zoom = null, double? centerX = null, double? centerY = null)
     {
-        if (!string.Equals(action, "view", StringComparison.OrdinalIgnoreCase))
-        {
-            return Failure($"Unsupported gh_canvas action: {action}. Supported actions: view");
-        }
-
-        var canvas = _context.Canvas;
-        if (canvas is null)
-        {
-            return Failure("No active Grasshopper canvas");
-        }
-
-        var midpoint = canvas.Viewport.MidPoint;
-        if (zoom.HasValue) canvas.Viewport.Zoom = (float)Math.Clamp(zoom.Value, 0.1, 5.0);
-        if (centerX.HasValue) midpoint.X = (float)centerX.Value;
-        if (centerY.HasValue) midpoint.Y = (float)centerY.Value;
-        if (zoom.HasValue || centerX.HasValue || centerY.HasValue)
-        {
-            canvas.Viewport.MidPoint = midpoint;
-            canvas.Refresh();
-        }
-
-        return new JObject
-        {
-            ["success"] = true,
-            ["centerX"] = canvas.Viewport.MidPoint.X,
-            ["centerY"] = canvas.Viewport.MidPoint.Y,
-            ["zoom"] = canvas.Viewport.Zoom,
-        };
+        return Failure($"Unsupported gh_canvas action: {action}. Supported actions: view");
     }
 
     private static JObject Failure(string error) => new() { ["success"] = false, ["error"] = error };
