@@ -33,7 +33,7 @@ internal sealed class NativeImageEditExportPayload(
 
 internal static class NativeImageEditProtocol
 {
-    private static readonly Regex ExportIdPattern = new("^[A-Za-z0-9_-]{1,128}$", RegexOptions.CultureInvariant);
+    private static readonly Regex ExportIdPattern = new("^[A-Za-z0-9_-]{1,128}\\z", RegexOptions.CultureInvariant);
     internal const int MaxBridgeMessageLength = 64 * 1024;
     internal const int MaxExportBytes = 64 * 1024 * 1024;
     internal const int MaxExportItems = 32;
@@ -96,7 +96,7 @@ internal static class NativeImageEditProtocol
             request = new NativeImageEditSaveRequest(id);
             return true;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return false;
         }
@@ -166,7 +166,7 @@ internal static class NativeImageEditProtocol
             payload = new NativeImageEditExportPayload(expectedExportId, items);
             return true;
         }
-        catch (Exception ex) when (ex is JsonException or FormatException or OverflowException)
+        catch (Exception ex) when (ex is JsonException or FormatException or OverflowException or InvalidOperationException)
         {
             return false;
         }
