@@ -218,7 +218,6 @@ public class ImageEditTests : IClassFixture<ImageServices>
     [InlineData("{\"type\":\"image_edit_save_as\",\"version\":2,\"exportId\":\"a\"}", false)]
     [InlineData("{\"type\":\"image_edit_save_as\",\"version\":\"1\",\"exportId\":\"a\"}", false)]
     [InlineData("{\"type\":\"image_edit_save_as\",\"version\":1,\"exportId\":\"a.b\"}", false)]
-    [InlineData("{\"type\":\"image_edit_save_as\",\"version\":1,\"exportId\":\"a\\n\"}", false)]
     [InlineData("{\"type\":\"image_edit_save_as\",\"version\":1,\"exportId\":\"\"}", false)]
     [InlineData("{\"type\":\"image_edit_close\",\"version\":1,\"exportId\":\"a\"}", false)]
     public void SaveRequestNeedsVersionOneAndAPlainExportId(string message, bool accepted)

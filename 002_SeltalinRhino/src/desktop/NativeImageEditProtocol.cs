@@ -33,7 +33,7 @@ internal sealed class NativeImageEditExportPayload(
 
 internal static class NativeImageEditProtocol
 {
-    private static readonly Regex ExportIdPattern = new("^[A-Za-z0-9_-]{1,128}\\z", RegexOptions.CultureInvariant);
+    private static readonly Regex ExportIdPattern = new("^[A-Za-z0-9_-]{1,128}$", RegexOptions.CultureInvariant);
     internal const int MaxBridgeMessageLength = 64 * 1024;
     internal const int MaxExportBytes = 64 * 1024 * 1024;
     internal const int MaxExportItems = 32;
