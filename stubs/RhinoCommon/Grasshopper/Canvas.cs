@@ -18,6 +18,9 @@ namespace Grasshopper
         {
             return ActiveCanvas ??= new GH_Canvas(new GH_Document());
         }
+
+        /// <summary>Stand-in host entry point: closes the Grasshopper editor; no canvas is active afterwards.</summary>
+        public static void CloseEditor() => ActiveCanvas = null;
     }
 }
 
