@@ -16,6 +16,9 @@ public sealed class ImageServices : IDisposable
     public const string Plain = "http://127.0.0.1:26960/", Guarded = "http://127.0.0.1:26961/";
     private readonly Process[] _services = { Start(26960), Start(26961, "--token", "s3cret") };
 
+    /// <summary>Ends each agent session the tests opened, so no agent outlives this class.</summary>
+    internal static readonly List<Func<Task>> EndSessions = new();
+
     private static Process Start(int port, params string[] more)
     {
         var root = AppContext.BaseDirectory;
@@ -30,6 +33,7 @@ public sealed class ImageServices : IDisposable
 
     public void Dispose()
     {
+        foreach (var end in EndSessions) end().GetAwaiter().GetResult();
         foreach (var service in _services)
         {
             service.Kill();
@@ -65,6 +69,12 @@ public class ImageEditTests : IClassFixture<ImageServices>
         await Post(mcp, JObject.Parse("{'jsonrpc':'2.0','id':1,'method':'initialize','params':{'clientInfo':{'name':'image-edit-test'}}}"));
         await Post(context.Value<string>("control_url") + "/control/activate", new JObject { ["connection_id"] = session },
             "X-Seltalin-Control-Token", context.Value<string>("control_token"));
+        ImageServices.EndSessions.Add(async () =>
+        {
+            using var end = new HttpRequestMessage(HttpMethod.Delete, mcp);
+            end.Headers.Add("Mcp-Session-Id", session);
+            (await http.SendAsync(end)).Dispose();
+        });
         return async arguments => (JObject)(await Post(mcp, new JObject
         {
             ["jsonrpc"] = "2.0", ["id"] = 2, ["method"] = "tools/call",
