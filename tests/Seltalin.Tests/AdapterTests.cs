@@ -15,66 +15,12 @@ public class AdapterTests
     private const string Unavailable = "MCP unavailable · No active agent";
     private static readonly HttpClient Http = new();
 
-    /// <summary>The running adapter, its panel URL and the page's #seltalin= context (control_url, control_token).</summary>
-    private static async Task<(AdapterProcessHost Adapter, string PanelUrl, JObject Context)> Adapter()
-    {
-        RhinoHost.Start();
-        Assert.True(CadTransportServerController.StartStandaloneServer());
-        var adapter = CadTransportServerController.Adapter;
-        var url = await adapter.PanelUrl("rhino", "http://127.0.0.1:18792");
-        Assert.NotNull(url);
-        return (adapter, url, JObject.Parse(Uri.UnescapeDataString(url.Split("#seltalin=")[1])));
-    }
-
-    private static async Task<HttpStatusCode> Control(JObject context, string path, string token, JObject body = null)
-    {
-        using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, context["control_url"] + path);
-        if (token != null) request.Headers.Add("X-Seltalin-Control-Token", token);
-        if (body != null) request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-        using var response = await Http.SendAsync(request);
-        return response.StatusCode;
-    }
-
     private static async Task<JObject> Status(JObject context)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, context["control_url"] + "/control/status");
         request.Headers.Add("X-Seltalin-Control-Token", context.Value<string>("control_token"));
         using var response = await Http.SendAsync(request);
         return JObject.Parse(await response.Content.ReadAsStringAsync());
-    }
-
-    /// <summary>An MCP client over HTTP; disposing it ends its session (DELETE), so no agent outlives its test.</summary>
-    private sealed class Agent(string url) : IAsyncDisposable
-    {
-        private string _session;
-
-        public static async Task<Agent> Connect(JObject context, string name)
-        {
-            var agent = new Agent(context["control_url"] + "/mcp");
-            await agent.Call("initialize", new JObject { ["clientInfo"] = new JObject { ["name"] = name } });
-            return agent;
-        }
-
-        /// <summary>The JSON-RPC reply: result, or error.</summary>
-        public async Task<JObject> Call(string method, JObject parameters = null)
-        {
-            var message = new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = method, ["params"] = parameters ?? new JObject() };
-            using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(message.ToString(), Encoding.UTF8, "application/json") };
-            if (_session != null) request.Headers.Add("Mcp-Session-Id", _session);
-            using var response = await Http.SendAsync(request);
-            _session ??= response.Headers.GetValues("Mcp-Session-Id").Single();
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
-
-        public async Task<JObject> Tool(string name, JObject arguments, bool delta = false) =>
-            (JObject)(await Call("tools/call", new JObject { ["name"] = name, ["arguments"] = arguments, ["include_delta"] = delta }))["result"];
-
-        public async ValueTask DisposeAsync()
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Delete, url);
-            request.Headers.Add("Mcp-Session-Id", _session);
-            (await Http.SendAsync(request)).Dispose();
-        }
     }
 
     private static JObject Search => new() { ["query"] = "AddPoint" };
@@ -90,11 +36,11 @@ public class AdapterTests
     [Fact]
     public async Task PluginLoadStartsTheAdapterWhoseStatusNamesTheActiveAgent()
     {
-        var (adapter, url, context) = await Adapter();
+        var (adapter, url, context) = await McpAgent.Adapter();
         Assert.StartsWith(context["control_url"] + "/panel/rhino/?launch=", url);
         Assert.Equal(context["control_url"] + "/mcp", await adapter.PublicMcpUrl());
         await RhinoHost.Eventually(adapter.ConnectionStatus, status => status == "MCP ready · No active agent");
-        await using (await Agent.Connect(context, "Codex"))
+        await using (await McpAgent.Connect(context, "Codex"))
             await RhinoHost.Eventually(adapter.ConnectionStatus, status => status == "MCP ready · Codex");
         await RhinoHost.Eventually(adapter.ConnectionStatus, status => status == "MCP ready · No active agent");
     }
@@ -102,7 +48,7 @@ public class AdapterTests
     [Fact]
     public async Task SeltalinCommandOpensThePanelOnTheAdapterPageAndTypedAgainClosesIt()
     {
-        var (_, url, _) = await Adapter();
+        var (_, url, _) = await McpAgent.Adapter();
         RhinoHost.Ui(() => Panels.ClosePanel(SeltalinPanel.PanelId));
         RhinoHost.Ui(() => RhinoApp.RunScript("Seltalin", true));
         await PanelVisible(true);
@@ -118,7 +64,7 @@ public class AdapterTests
     [Fact]
     public async Task PanelShowsMcpStoppedWhileTheServerIsDownAndReconnectsAfterAdapterChanged()
     {
-        await Adapter();
+        await McpAgent.Adapter();
         if (!RhinoHost.Ui(() => Panels.IsPanelVisible(SeltalinPanel.PanelId)))
             RhinoHost.Ui(() => RhinoApp.RunScript("Seltalin", true));
         await PanelVisible(true);
@@ -126,7 +72,7 @@ public class AdapterTests
         try
         {
             Assert.Null(CadTransportServerController.AcquireComponentServer(owner, 26950));
-            await PanelShows((await Adapter()).PanelUrl);
+            await PanelShows((await McpAgent.Adapter()).PanelUrl);
             Assert.StartsWith("http://127.0.0.1:26950/panel/rhino/", PanelView().Url.AbsoluteUri);
         }
         finally
@@ -138,17 +84,17 @@ public class AdapterTests
 
         RhinoHost.Ui(() => RhinoApp.RunScript("Seltalin", true));
         Assert.True(CadTransportServerController.IsServerRunning());
-        await PanelShows((await Adapter()).PanelUrl);
+        await PanelShows((await McpAgent.Adapter()).PanelUrl);
     }
 
     [Fact]
     public async Task McpClientListsAndCallsToolsAndReadsResourcesAndPrompts()
     {
-        var (_, _, context) = await Adapter();
+        var (_, _, context) = await McpAgent.Adapter();
         Environment.SetEnvironmentVariable("RHINO_MCP_ENABLE_RUN_COMMAND", "1");
         try
         {
-            await using var agent = await Agent.Connect(context, "Codex");
+            await using var agent = await McpAgent.Connect(context, "Codex");
             var tools = (await agent.Call("tools/list"))["result"]["tools"].Select(tool => (string)tool["name"]).ToList();
             Assert.Contains("search_rhinoscript_functions", tools);
             Assert.Contains("run_command", tools);
@@ -180,16 +126,16 @@ public class AdapterTests
     [Fact]
     public async Task SecondAgentIsRefusedUntilMadeActiveThroughControlActivate()
     {
-        var (_, _, context) = await Adapter();
-        await using var first = await Agent.Connect(context, "first");
-        await using var second = await Agent.Connect(context, "second");
+        var (_, _, context) = await McpAgent.Adapter();
+        await using var first = await McpAgent.Connect(context, "first");
+        await using var second = await McpAgent.Connect(context, "second");
         var refused = await second.Tool("search_rhinoscript_functions", Search);
         Assert.True((bool)refused["isError"]);
         Assert.StartsWith("agent_not_active", (string)refused["content"][0]["text"]);
 
         var activate = new JObject { ["connection_id"] = (await Status(context))["connections"].Last()["connection_id"] };
-        Assert.Equal(HttpStatusCode.Forbidden, await Control(context, "/control/activate", null, activate));
-        Assert.Equal(HttpStatusCode.OK, await Control(context, "/control/activate", context.Value<string>("control_token"), activate));
+        Assert.Equal(HttpStatusCode.Forbidden, await McpAgent.Control(context, "/control/activate", null, activate));
+        Assert.Equal(HttpStatusCode.OK, await McpAgent.Control(context, "/control/activate", context.Value<string>("control_token"), activate));
         Assert.False((bool)(await second.Tool("search_rhinoscript_functions", Search))["isError"]);
         Assert.True((bool)(await first.Tool("search_rhinoscript_functions", Search))["isError"]);
     }
@@ -197,9 +143,9 @@ public class AdapterTests
     [Fact]
     public async Task ControlStatusAnswersOnlyWithTheControlToken()
     {
-        var (adapter, _, context) = await Adapter();
-        Assert.Equal(HttpStatusCode.Forbidden, await Control(context, "/control/status", null));
-        Assert.Equal(HttpStatusCode.Forbidden, await Control(context, "/control/status", "wrong"));
+        var (adapter, _, context) = await McpAgent.Adapter();
+        Assert.Equal(HttpStatusCode.Forbidden, await McpAgent.Control(context, "/control/status", null));
+        Assert.Equal(HttpStatusCode.Forbidden, await McpAgent.Control(context, "/control/status", "wrong"));
         var hostInstanceId = AdapterProcessHost.ReadEndpoint(adapter.EndpointFile).Value<string>("host_instance_id");
         Assert.Equal("MCP ready · No active agent", AdapterConnectionStatus.Render(await Status(context), hostInstanceId));
     }
@@ -237,7 +183,7 @@ public class AdapterTests
     [Fact]
     public async Task EndpointRecordOfAnotherHostOrLaunchIsNotTrusted()
     {
-        var (adapter, _, context) = await Adapter();
+        var (adapter, _, context) = await McpAgent.Adapter();
         var mcpUrl = context["control_url"] + "/mcp";
         var original = File.ReadAllText(adapter.EndpointFile);
         try

@@ -16,8 +16,8 @@ public sealed class ImageServices : IDisposable
     public const string Plain = "http://127.0.0.1:26960/", Guarded = "http://127.0.0.1:26961/";
     private readonly Process[] _services = { Start(26960), Start(26961, "--token", "s3cret") };
 
-    /// <summary>Ends each agent session the tests opened, so no agent outlives this class.</summary>
-    internal static readonly List<Func<Task>> EndSessions = new();
+    /// <summary>The agents the tests opened; their sessions end with the class.</summary>
+    internal static readonly List<McpAgent> Agents = new();
 
     private static Process Start(int port, params string[] more)
     {
@@ -33,7 +33,7 @@ public sealed class ImageServices : IDisposable
 
     public void Dispose()
     {
-        foreach (var end in EndSessions) end().GetAwaiter().GetResult();
+        foreach (var agent in Agents) agent.DisposeAsync().AsTask().GetAwaiter().GetResult();
         foreach (var service in _services)
         {
             service.Kill();
@@ -47,39 +47,15 @@ public class ImageEditTests : IClassFixture<ImageServices>
     private static readonly string Png = "iVBORw0KGgoAAAANSUhEUgAAAAQAAAADCAIAAAA7ljmRAAAAEElEQVR4nGP4z8AARww4OQD1MQv1NXv7ggAAAABJRU5ErkJggg==";
     private static readonly string Jpeg = "/9j/4AAQSkZJRgABAQAAAQABAAD/wAARCAAFAAcDASIAAhEBAxEB/9k=";
 
-    /// <summary>An agent: a new MCP session through the plug-in's adapter, made the active one.</summary>
+    /// <summary>An agent: a new MCP session through the plug-in's adapter, made the active one; ended with the class.</summary>
     private static async Task<Func<JObject, Task<JObject>>> Agent()
     {
-        RhinoHost.Start();
-        Assert.True(CadTransportServerController.StartStandaloneServer());
-        var adapter = CadTransportServerController.Adapter;
-        var mcp = await RhinoHost.Eventually<string>(adapter.PublicMcpUrl, url => url != null);
-        var panelUrl = await adapter.PanelUrl("rhino", null);
-        var context = JObject.Parse(Uri.UnescapeDataString(panelUrl[(panelUrl.IndexOf("#seltalin=") + 10)..]));
-        var http = new HttpClient();
-        string session = null;
-        async Task<JObject> Post(string url, JObject body, string header = null, string value = null)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json") };
-            if (header != null) request.Headers.Add(header, value);
-            var response = await http.SendAsync(request);
-            if (response.Headers.TryGetValues("Mcp-Session-Id", out var ids)) session = ids.First();
-            return JObject.Parse(await response.Content.ReadAsStringAsync());
-        }
-        await Post(mcp, JObject.Parse("{'jsonrpc':'2.0','id':1,'method':'initialize','params':{'clientInfo':{'name':'image-edit-test'}}}"));
-        await Post(context.Value<string>("control_url") + "/control/activate", new JObject { ["connection_id"] = session },
-            "X-Seltalin-Control-Token", context.Value<string>("control_token"));
-        ImageServices.EndSessions.Add(async () =>
-        {
-            using var end = new HttpRequestMessage(HttpMethod.Delete, mcp);
-            end.Headers.Add("Mcp-Session-Id", session);
-            (await http.SendAsync(end)).Dispose();
-        });
-        return async arguments => (JObject)(await Post(mcp, new JObject
-        {
-            ["jsonrpc"] = "2.0", ["id"] = 2, ["method"] = "tools/call",
-            ["params"] = new JObject { ["name"] = "image_edit", ["arguments"] = arguments }
-        }, "Mcp-Session-Id", session))["result"]["structuredContent"];
+        var (_, _, context) = await McpAgent.Adapter();
+        var agent = await McpAgent.Connect(context, "image-edit-test");
+        ImageServices.Agents.Add(agent);
+        await McpAgent.Control(context, "/control/activate", context.Value<string>("control_token"),
+            new JObject { ["connection_id"] = agent.Session });
+        return async arguments => (JObject)(await agent.Tool("image_edit", arguments))["structuredContent"];
     }
 
     private static JObject Args(string operation, string endpoint, string image = null, string more = "{}")
