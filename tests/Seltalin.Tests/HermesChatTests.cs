@@ -66,12 +66,12 @@ public class HermesChatTests
         ("SELTALIN_ROOT", installed ? HermesRoot : null), ("SELTALIN_PYTHON", installed ? Python3 : null),
         ("SELTALIN_RHINO_UI_URL", rhinoChat), ("SELTALIN_GRASSHOPPER_UI_URL", "http://127.0.0.1:26943"), ("SELTALIN_HERMES_CONFIG", config));
 
-    private static WebView RhinoPanelView() => Panels.GetPanel<SeltalinPanel>(RhinoDoc.ActiveDoc)?.Content as WebView;
+    internal static WebView RhinoPanelView() => Panels.GetPanel<SeltalinPanel>(RhinoDoc.ActiveDoc)?.Content as WebView;
 
     private static JObject Context(Uri page) => JObject.Parse(Uri.UnescapeDataString(page.OriginalString.Split("#seltalin=")[1]));
 
     /// <summary>Types `Seltalin` with the panel closed, so it opens, and returns the chat address its new page links.</summary>
-    private static async Task<string> OpenRhinoPanel()
+    internal static async Task<string> OpenRhinoPanel()
     {
         RhinoHost.Start();
         var before = RhinoHost.Ui(() => { Panels.ClosePanel(SeltalinPanel.PanelId); return RhinoPanelView()?.Url; });

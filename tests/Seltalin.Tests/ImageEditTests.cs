@@ -3,9 +3,6 @@ using System.Net;
 using System.Text;
 using Eto.Forms;
 using Newtonsoft.Json.Linq;
-using Rhino;
-using Rhino.UI;
-using Seltalin.Cad.Host.Rhino;
 using Seltalin.Desktop;
 
 namespace Seltalin.Tests;
@@ -169,11 +166,9 @@ public class ImageEditTests : IClassFixture<ImageServices>
     [Fact]
     public async Task PanelMessageOpensTheImageEditWindowWhoseSaveIsRefusedAndCloseClosesIt()
     {
-        var doc = RhinoHost.Start();
-        Assert.True(CadTransportServerController.StartStandaloneServer());
-        RhinoHost.Ui(() => { if (!Panels.IsPanelVisible(SeltalinPanel.PanelId)) RhinoApp.RunScript("Seltalin", false); });
-        var page = (WebView)(await RhinoHost.Eventually(() => RhinoHost.Ui(() => Panels.GetPanel<SeltalinPanel>(doc)),
-            panel => (panel?.Content as WebView)?.Url?.AbsolutePath == "/panel/rhino/")).Content;
+        // A new page, loaded under this test's settings rather than those of the test that last opened the panel.
+        await HermesChatTests.OpenRhinoPanel();
+        var page = RhinoHost.Ui(HermesChatTests.RhinoPanelView);
         Form Window() => Application.Instance.Windows.OfType<Form>().FirstOrDefault(window => window.Title == "Seltalin Image Edit - Rhino");
         var chat = new Uri(DesktopEndpointResolver.ResolveRuntime("rhino", "http://127.0.0.1:18792", "SELTALIN_RHINO_UI_URL").Url);
 
