@@ -62,9 +62,24 @@ public class HermesChatTests
         public void Dispose() => Console.SetOut(_original);
     }
 
-    private static Env Runtime(bool installed, string rhinoChat, string config = null) => new(
-        ("SELTALIN_ROOT", installed ? HermesRoot : null), ("SELTALIN_PYTHON", installed ? Python3 : null),
-        ("SELTALIN_RHINO_UI_URL", rhinoChat), ("SELTALIN_GRASSHOPPER_UI_URL", "http://127.0.0.1:26943"), ("SELTALIN_HERMES_CONFIG", config));
+    /// <summary>
+    /// The chat settings of one test. Each page loaded into the panel starts its chat in the background, and that start
+    /// reads SELTALIN_ROOT only when it runs. So before pointing it at the runtime, this loads a page under the settings
+    /// as they are (which puts off any load still pending), waits until a start says the chat is not installed, and gives
+    /// the starts still running, now quick, a moment to end too.
+    /// </summary>
+    private static async Task<Env> Runtime(bool installed, string rhinoChat, string config = null)
+    {
+        if (installed)
+        {
+            using var commandLine = new CommandLine();
+            await OpenRhinoPanel();
+            await commandLine.Shows("Seltalin: Optional Hermes chat is not installed.");
+            await Task.Delay(500);
+        }
+        return new(("SELTALIN_ROOT", installed ? HermesRoot : null), ("SELTALIN_PYTHON", installed ? Python3 : null),
+            ("SELTALIN_RHINO_UI_URL", rhinoChat), ("SELTALIN_GRASSHOPPER_UI_URL", "http://127.0.0.1:26943"), ("SELTALIN_HERMES_CONFIG", config));
+    }
 
     internal static WebView RhinoPanelView() => Panels.GetPanel<SeltalinPanel>(RhinoDoc.ActiveDoc)?.Content as WebView;
 
@@ -100,7 +115,7 @@ public class HermesChatTests
     [Fact]
     public async Task SeltalinStartsTheStandInChatOnceAndTheGrasshopperWindowUsesIt()
     {
-        using var env = Runtime(true, "http://127.0.0.1:26942");
+        using var env = await Runtime(true, "http://127.0.0.1:26942");
         var component = Place();
         try
         {
@@ -126,7 +141,7 @@ public class HermesChatTests
     [Fact]
     public async Task WithoutTheRuntimeTheChatIsNotInstalledAndMcpKeepsWorking()
     {
-        using var env = Runtime(false, "http://127.0.0.1:26944");
+        using var env = await Runtime(false, "http://127.0.0.1:26944");
         using var commandLine = new CommandLine();
         Assert.Equal("http://127.0.0.1:26944", await OpenRhinoPanel());
         await commandLine.Shows("Seltalin: Optional Hermes chat is not installed. MCP connections remain available.");
@@ -143,7 +158,7 @@ public class HermesChatTests
         var home = Directory.CreateTempSubdirectory("seltalin-hermes-").FullName;
         File.WriteAllText(Path.Combine(home, "settings.yaml"), "");
         File.WriteAllText(Path.Combine(home, "config.yaml"), "");
-        using var env = Runtime(true, "http://127.0.0.1:26945", Path.Combine(home, file));
+        using var env = await Runtime(true, "http://127.0.0.1:26945", Path.Combine(home, file));
         using var commandLine = new CommandLine();
         try
         {
@@ -167,7 +182,7 @@ public class HermesChatTests
     [InlineData("http://127.0.0.1:notaport")]
     public async Task NonLoopbackOrMalformedChatAddressIsIgnoredForTheDefault(string value)
     {
-        using var env = Runtime(false, value);
+        using var env = await Runtime(false, value);
         Assert.Equal(DefaultChat, await OpenRhinoPanel());
     }
 
