@@ -271,6 +271,9 @@ public class NativeProtocolTests : IClassFixture<NativeServer>
 
             Assert.Equal("CAD action run_command does not support dry_run.", client.Error(Native.Request("cad_call_action", agent,
                 new JObject { ["action"] = "run_command", ["arguments"] = new JObject { ["command"] = "_Point 7,7,7", ["dry_run"] = true } })));
+            Assert.Equal("CAD action undo does not support dry_run.", client.Error(Native.Request("cad_call_action", agent,
+                new JObject { ["action"] = "undo", ["arguments"] = new JObject { ["dry_run"] = true } })));
+            Assert.True(Present(first) && Present(second));
         }
         finally
         {

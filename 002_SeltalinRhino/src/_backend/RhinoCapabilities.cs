@@ -98,15 +98,15 @@ public sealed class RhinoMcpCapabilities : ICadCapabilitySource, ICadKnowledgeSo
 
         arguments ??= new JObject();
 
-        if (name is "undo" or "redo")
-        {
-            return RhinoDocumentHistory.Execute(name, arguments);
-        }
-
         var dryRun = arguments.Value<bool?>("dry_run") ?? false;
         if (dryRun && !entry.SupportsDryRun)
         {
             throw new ArgumentException($"CAD action {name} does not support dry_run.");
+        }
+
+        if (name is "undo" or "redo")
+        {
+            return RhinoDocumentHistory.Execute(name, arguments);
         }
 
         var doc = global::Rhino.RhinoDoc.ActiveDoc;
