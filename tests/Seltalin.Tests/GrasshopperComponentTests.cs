@@ -203,6 +203,27 @@ public class GrasshopperComponentTests
     }
 
     [Fact]
+    public async Task DocumentUnloadedThenLoadedAgainTakesTheServerBack()
+    {
+        var component = Place();
+        try
+        {
+            Solve(component, 26930);
+            await StatusBecomes(component, status => status == Ready);
+            RhinoHost.Ui(() => component.DocumentContextChanged(Instances.ActiveCanvas.Document, GH_DocumentContext.Unloaded));
+            Assert.False(CadTransportServerController.IsServerRunning());
+            RhinoHost.Ui(() => component.DocumentContextChanged(Instances.ActiveCanvas.Document, GH_DocumentContext.Loaded));
+            Assert.True(CadTransportServerController.IsServerRunning());
+            DoubleClick(component);
+            await WindowShows("http://127.0.0.1:26930/panel/grasshopper/?launch=");
+        }
+        finally
+        {
+            Remove(component);
+        }
+    }
+
+    [Fact]
     public void ReadingADefinitionWithTheOldOpenInputKeepsOneOptionalHttpPort()
     {
         foreach (var withPort in new[] { false, true })

@@ -114,7 +114,11 @@ namespace SeltalinGH
         {
             base.DocumentContextChanged(document, context);
             if (context == GH_DocumentContext.Unloaded) StopAndRelease();
-            else if (context == GH_DocumentContext.Open || context == GH_DocumentContext.Loaded) StartStatusUpdates(document);
+            else if (context == GH_DocumentContext.Open || context == GH_DocumentContext.Loaded)
+            {
+                StartStatusUpdates(document);
+                if (_requestedPort != 0) RequestPort(_requestedPort, _requestedPortError);
+            }
         }
 
         internal void OpenPanel()
