@@ -88,6 +88,7 @@ namespace Seltalin
 
             var version = Interlocked.Increment(ref _connectionVersion);
             var adapter = CadTransportServerController.Adapter;
+            adapter?.Start();
             try
             {
                 var endpoint = DesktopEndpointResolver.ResolveRuntime("rhino", DefaultBackendUiUrl, "SELTALIN_RHINO_UI_URL");

@@ -88,6 +88,28 @@ public class AdapterTests
     }
 
     [Fact]
+    public async Task ReopeningThePanelRestartsAnAdapterThatStoppedAfterItsRetries()
+    {
+        var (adapter, _, context) = await McpAgent.Adapter();
+        RhinoHost.Ui(() => Panels.ClosePanel(SeltalinPanel.PanelId));
+        var port = new Uri(context.Value<string>("control_url")).Port;
+        for (var launch = 0; launch < 3; launch++)
+        {
+            var pid = await RhinoHost.Eventually(() => GrasshopperComponentTests.ListenerPid(port), found => found != null);
+            using var process = System.Diagnostics.Process.GetProcessById(pid.Value);
+            process.Kill();
+            process.WaitForExit();
+            await RhinoHost.Eventually(() => GrasshopperComponentTests.ListenerPid(port), found => found != pid);
+        }
+        await RhinoHost.Eventually(() => adapter.Error, error => error?.EndsWith("Reopen the panel to retry.") == true);
+        await Task.Delay(1500);
+        Assert.Null(GrasshopperComponentTests.ListenerPid(port));
+
+        RhinoHost.Ui(() => RhinoApp.RunScript("Seltalin", true));
+        await PanelShows((await McpAgent.Adapter()).PanelUrl);
+    }
+
+    [Fact]
     public async Task McpClientListsAndCallsToolsAndReadsResourcesAndPrompts()
     {
         var (_, _, context) = await McpAgent.Adapter();
