@@ -163,11 +163,36 @@ public class AdapterTests
     }
 
     [Fact]
+    public async Task ActivationDoesNotWaitForTheActiveAgentsRunningCall()
+    {
+        var (_, _, context) = await McpAgent.Adapter();
+        Environment.SetEnvironmentVariable("RHINO_MCP_ENABLE_CSHARP", "1");
+        try
+        {
+            await using var first = await McpAgent.Connect(context, "first");
+            await using var second = await McpAgent.Connect(context, "second");
+            var running = first.Tool("execute_rhinocommon_csharp_code", new JObject { ["code"] = "System.Threading.Thread.Sleep(6000);" });
+            await Task.Delay(500);
+            var activate = new JObject { ["connection_id"] = (await Status(context))["connections"].Last()["connection_id"] };
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(HttpStatusCode.OK, await McpAgent.Control(context, "/control/activate", context.Value<string>("control_token"), activate));
+            Assert.InRange(clock.Elapsed.TotalSeconds, 0, 3);
+            Assert.False((bool)(await running)["isError"]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RHINO_MCP_ENABLE_CSHARP", null);
+        }
+    }
+
+    [Fact]
     public async Task ControlStatusAnswersOnlyWithTheControlToken()
     {
         var (adapter, _, context) = await McpAgent.Adapter();
         Assert.Equal(HttpStatusCode.Forbidden, await McpAgent.Control(context, "/control/status", null));
         Assert.Equal(HttpStatusCode.Forbidden, await McpAgent.Control(context, "/control/status", "wrong"));
+        using var forbidden = new HttpRequestMessage(HttpMethod.Post, context["control_url"] + "/control/activate") { Content = new StringContent("{\"connection_id\":\"x\"}") };
+        using (var refused = await Http.SendAsync(forbidden)) Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         var hostInstanceId = AdapterProcessHost.ReadEndpoint(adapter.EndpointFile).Value<string>("host_instance_id");
         Assert.Equal("MCP ready · No active agent", AdapterConnectionStatus.Render(await Status(context), hostInstanceId));
     }

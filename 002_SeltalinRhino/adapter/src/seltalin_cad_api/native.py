@@ -35,7 +35,8 @@ class NativeClient:
         if include_health is not None:
             request["include_health"] = include_health
         payload = json.dumps(request).encode("utf-8")
-        if not self._lock.acquire(timeout=lock_timeout):
+        lock = threading.Lock() if type_ == "cad_set_active" else self._lock  # native answers it beside a running call
+        if not lock.acquire(timeout=lock_timeout):
             raise NativeBusy()
         try:
             with socket.create_connection(self.address, timeout=timeout or self.timeout) as connection:
@@ -47,7 +48,7 @@ class NativeClient:
         except (OSError, ValueError) as error:
             raise NativeError(f"CAD backend unavailable: {error}") from error
         finally:
-            self._lock.release()
+            lock.release()
         if not isinstance(response, dict) or response.get("status") != "success":
             message = response.get("message") if isinstance(response, dict) else None
             raise NativeError(message or "Native CAD command failed.")

@@ -138,6 +138,8 @@ class Handler(BaseHTTPRequestHandler):
         if content_type:
             self.send_header("Content-Type", content_type)
         self.send_header("Cache-Control", "no-store")
+        if code >= 400:
+            self.send_header("Connection", "close")  # an unread request body must not become the next request
         self.send_header("Content-Length", str(len(body)))
         for name, value in (headers or {}).items():
             self.send_header(name, value)
@@ -185,8 +187,9 @@ def write_endpoint(path, record):
 def remove_endpoint(path, launch_id):
     try:
         with open(path, encoding="utf-8") as file:
-            if json.load(file).get("adapter_launch_id") == launch_id:
-                os.remove(path)
+            owned = json.load(file).get("adapter_launch_id") == launch_id
+        if owned:
+            os.remove(path)  # after closing it: Windows refuses to remove an open file
     except (OSError, ValueError):
         pass
 
