@@ -87,12 +87,9 @@ public class AdapterTests
         await PanelShows((await McpAgent.Adapter()).PanelUrl);
     }
 
-    [Fact]
-    public async Task ReopeningThePanelRestartsAnAdapterThatStoppedAfterItsRetries()
+    /// <summary>Kills the adapter process on each of its three launches, until it stops and asks for the panel to be reopened.</summary>
+    internal static async Task StopAfterItsRetries(AdapterProcessHost adapter, int port)
     {
-        var (adapter, _, context) = await McpAgent.Adapter();
-        RhinoHost.Ui(() => Panels.ClosePanel(SeltalinPanel.PanelId));
-        var port = new Uri(context.Value<string>("control_url")).Port;
         for (var launch = 0; launch < 3; launch++)
         {
             var pid = await RhinoHost.Eventually(() => GrasshopperComponentTests.ListenerPid(port), found => found != null);
@@ -104,6 +101,14 @@ public class AdapterTests
         await RhinoHost.Eventually(() => adapter.Error, error => error?.EndsWith("Reopen the panel to retry.") == true);
         await Task.Delay(1500);
         Assert.Null(GrasshopperComponentTests.ListenerPid(port));
+    }
+
+    [Fact]
+    public async Task ReopeningThePanelRestartsAnAdapterThatStoppedAfterItsRetries()
+    {
+        var (adapter, _, context) = await McpAgent.Adapter();
+        RhinoHost.Ui(() => Panels.ClosePanel(SeltalinPanel.PanelId));
+        await StopAfterItsRetries(adapter, new Uri(context.Value<string>("control_url")).Port);
 
         RhinoHost.Ui(() => RhinoApp.RunScript("Seltalin", true));
         await PanelShows((await McpAgent.Adapter()).PanelUrl);

@@ -136,6 +136,11 @@ public class GrasshopperComponentTests
             DoubleClick(component);
             await WindowShows("http://127.0.0.1:26930/panel/grasshopper/?launch=");
             Assert.IsType<gh::SeltalinGH.SeltalinGHPanel>(Windows().Single().Content);
+
+            RhinoHost.Ui(() => Windows().Single().Close());
+            await AdapterTests.StopAfterItsRetries(CadTransportServerController.Adapter, 26930);
+            DoubleClick(component);
+            await WindowShows("http://127.0.0.1:26930/panel/grasshopper/?launch=");
         }
         finally
         {

@@ -88,6 +88,7 @@ namespace SeltalinGH
                     ShowStartupFailure(version, stage, "The MCP server is stopped. Check the Seltalin component's Status output before reopening this panel.");
                     return;
                 }
+                adapter.GetType().GetMethod("Start")?.Invoke(adapter, null);
                 stage = "panel-endpoint";
                 var panelUrlMethod = adapter.GetType().GetMethod("PanelUrl");
                 if (panelUrlMethod == null)
