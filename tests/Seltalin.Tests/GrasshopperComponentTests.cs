@@ -93,9 +93,17 @@ public class GrasshopperComponentTests
             using var http = new HttpClient();
             (await http.PostAsync("http://127.0.0.1:26930/mcp", new StringContent(initialize, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
             await StatusBecomes(component, status => status == Ready.Replace("No active agent", "Codex"));
+
+            var freshDataFolder = Path.Combine(AppContext.BaseDirectory, "fresh-local-data");
+            if (Directory.Exists(freshDataFolder)) Directory.Delete(freshDataFolder, true);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", freshDataFolder);
+            Solve(component, 26934);
+            await StatusBecomes(component, status => status == Ready.Replace("26930", "26934"));
+            Assert.StartsWith(freshDataFolder, CadTransportServerController.Adapter.EndpointFile);
         }
         finally
         {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
             Remove(component);
         }
     }

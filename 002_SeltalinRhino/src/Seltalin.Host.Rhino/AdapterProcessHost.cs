@@ -47,7 +47,7 @@ namespace Seltalin.Cad.Host.Rhino
             _nativePort = nativePort;
             _httpPort = httpPort;
             _root = Path.GetDirectoryName(typeof(AdapterProcessHost).Assembly.Location);
-            EndpointFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Seltalin", "rhino", "hosts", ownership.HostInstanceId + ".json");
+            EndpointFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Seltalin", "rhino", "hosts", ownership.HostInstanceId + ".json");
         }
         public void Start()
         {
