@@ -24,6 +24,7 @@ class NativeClient:
         self.host_instance_id = host_instance_id
         self.ready = False  # the last cad_health answer
         self._lock = threading.Lock()
+        self._activation_lock = threading.Lock()  # cad_set_active: native answers it beside a running call
 
     def call(self, type_, params=None, auth=None, lock_timeout=-1, timeout=None,
              include_delta=None, include_health=None):
@@ -35,7 +36,7 @@ class NativeClient:
         if include_health is not None:
             request["include_health"] = include_health
         payload = json.dumps(request).encode("utf-8")
-        lock = threading.Lock() if type_ == "cad_set_active" else self._lock  # native answers it beside a running call
+        lock = self._activation_lock if type_ == "cad_set_active" else self._lock
         if not lock.acquire(timeout=lock_timeout):
             raise NativeBusy()
         try:
