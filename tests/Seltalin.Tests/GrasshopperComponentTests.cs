@@ -219,13 +219,23 @@ public class GrasshopperComponentTests
     public async Task DocumentUnloadedThenLoadedAgainTakesTheServerBack()
     {
         var component = Place();
+        var refused = Place();
         try
         {
             Solve(component, 26930);
+            Solve(refused, 26936);
             await StatusBecomes(component, status => status == Ready);
-            RhinoHost.Ui(() => component.DocumentContextChanged(Instances.ActiveCanvas.Document, GH_DocumentContext.Unloaded));
+            RhinoHost.Ui(() =>
+            {
+                foreach (var each in new[] { component, refused })
+                    each.DocumentContextChanged(Instances.ActiveCanvas.Document, GH_DocumentContext.Unloaded);
+            });
             Assert.False(CadTransportServerController.IsServerRunning());
-            RhinoHost.Ui(() => component.DocumentContextChanged(Instances.ActiveCanvas.Document, GH_DocumentContext.Loaded));
+            RhinoHost.Ui(() =>
+            {
+                foreach (var each in new[] { refused, component })
+                    each.DocumentContextChanged(Instances.ActiveCanvas.Document, GH_DocumentContext.Loaded);
+            });
             Assert.True(CadTransportServerController.IsServerRunning());
             DoubleClick(component);
             await WindowShows("http://127.0.0.1:26930/panel/grasshopper/?launch=");
@@ -233,6 +243,7 @@ public class GrasshopperComponentTests
         finally
         {
             Remove(component);
+            Remove(refused);
         }
     }
 

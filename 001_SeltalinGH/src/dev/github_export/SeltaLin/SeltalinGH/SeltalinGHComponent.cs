@@ -117,7 +117,7 @@ namespace SeltalinGH
             else if (context == GH_DocumentContext.Open || context == GH_DocumentContext.Loaded)
             {
                 StartStatusUpdates(document);
-                if (_requestedPort != 0) RequestPort(_requestedPort, _requestedPortError);
+                if (_requestedPort != 0 && _lifecycleError == null) RequestPort(_requestedPort, _requestedPortError);
             }
         }
 
