@@ -45,6 +45,7 @@ internal sealed class McpAgent(string url) : IAsyncDisposable
     {
         var message = new JObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = method, ["params"] = parameters ?? new JObject() };
         using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(message.ToString(), Encoding.UTF8, "application/json") };
+        request.Headers.TransferEncodingChunked = true; // as the .NET MCP SDK sends its messages
         if (_session != null) request.Headers.Add("Mcp-Session-Id", _session);
         using var response = await Http.SendAsync(request);
         _session ??= response.Headers.GetValues("Mcp-Session-Id").Single();

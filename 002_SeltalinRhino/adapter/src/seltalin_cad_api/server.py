@@ -122,6 +122,16 @@ class Handler(BaseHTTPRequestHandler):
 
     def _body(self):
         try:
+            if "chunked" in self.headers.get("Transfer-Encoding", "").lower():
+                data = b""  # how the .NET MCP SDK sends its messages
+                while size := int(self.rfile.readline(1024).split(b";")[0], 16):
+                    if len(data) + size > MAX_BODY:
+                        raise ValueError("body too large")
+                    data += self.rfile.read(size)
+                    self.rfile.readline(1024)  # the CRLF after each chunk
+                while self.rfile.readline(1024).strip():
+                    pass  # trailer fields
+                return json.loads(data.decode("utf-8"))
             length = int(self.headers.get("Content-Length") or 0)
             if 0 <= length <= MAX_BODY:
                 return json.loads(self.rfile.read(length).decode("utf-8"))
