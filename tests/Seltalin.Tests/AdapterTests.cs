@@ -43,6 +43,8 @@ public class AdapterTests
         await using (await McpAgent.Connect(context, "Codex"))
             await RhinoHost.Eventually(adapter.ConnectionStatus, status => status == "MCP ready · Codex");
         await RhinoHost.Eventually(adapter.ConnectionStatus, status => status == "MCP ready · No active agent");
+        await using (await McpAgent.Connect(context, new string('x', 511) + "🤖"))
+            await RhinoHost.Eventually(adapter.ConnectionStatus, status => status == "MCP ready · " + new string('x', 511));
     }
 
     [Fact]

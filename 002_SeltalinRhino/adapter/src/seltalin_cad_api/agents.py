@@ -19,7 +19,9 @@ class Agents:
         self._activation = threading.Lock()
 
     def add(self, display_name):
-        name = "".join(ch for ch in str(display_name or "") if ch.isprintable())[:512].strip() or "MCP client"
+        name = "".join(ch for ch in str(display_name or "") if ch.isprintable())
+        # The host bounds names by UTF-16 units, so a character outside the BMP counts twice.
+        name = name.encode("utf-16-le")[:1024].decode("utf-16-le", "ignore").strip() or "MCP client"
         with self._state:
             if len(self.connections) >= MAX_CONNECTIONS:
                 raise OverflowError("Too many MCP connections.")
