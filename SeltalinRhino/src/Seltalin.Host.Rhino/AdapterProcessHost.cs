@@ -280,7 +280,7 @@ namespace Seltalin.Cad.Host.Rhino
         {
             lock (_statusGate)
             {
-                if (_stop.IsCancellationRequested) return Task.FromResult("MCP unavailable · No active agent");
+                if (_stop.IsCancellationRequested) return Task.FromResult(AdapterConnectionStatus.Unavailable);
                 return _statusRead = _statusRead == null || _statusRead.IsCompleted
                     ? Task.Run(ReadConnectionStatus)
                     : _statusRead;
@@ -294,23 +294,23 @@ namespace Seltalin.Cad.Host.Rhino
             {
                 if (process == null || string.IsNullOrEmpty(launchId) || !File.Exists(EndpointFile))
                     return Error == null && _supervisor != null && !_supervisor.IsCompleted
-                        ? "Connecting to MCP… · No active agent" : "MCP unavailable · No active agent";
-                if (process.HasExited) return "MCP unavailable · No active agent";
+                        ? AdapterConnectionStatus.Connecting : AdapterConnectionStatus.Unavailable;
+                if (process.HasExited) return AdapterConnectionStatus.Unavailable;
                 var endpoint = ReadEndpoint(EndpointFile);
                 if (endpoint.Value<string>("host_instance_id") != _ownership.HostInstanceId ||
                     endpoint.Value<string>("adapter_launch_id") != launchId)
-                    return "MCP unavailable · No active agent";
+                    return AdapterConnectionStatus.Unavailable;
                 var address = AdapterConnectionStatus.ControlAddress(endpoint.Value<string>("control_url"));
                 var status = await AdapterConnectionStatus
                     .Read(_statusClient, address, _controlToken, _ownership.HostInstanceId, _stop.Token)
                     .ConfigureAwait(false);
                 return !_stop.IsCancellationRequested && ReferenceEquals(process, _process) &&
                     launchId == _launchId && !process.HasExited
-                    ? status : "MCP unavailable · No active agent";
+                    ? status : AdapterConnectionStatus.Unavailable;
             }
             catch (Exception)
             {
-                return "MCP unavailable · No active agent";
+                return AdapterConnectionStatus.Unavailable;
             }
         }
         public void Dispose()
