@@ -135,8 +135,7 @@ namespace Seltalin.Cad.Transport
 
             try
             {
-                var port = _port;
-                _listener = new TcpListener(IPAddress.Parse(_host), port);
+                _listener = new TcpListener(IPAddress.Parse(_host), _port);
                 _listener.Start();
 
                 _serverThread = new Thread(ServerLoop) { IsBackground = true };
@@ -320,12 +319,11 @@ namespace Seltalin.Cad.Transport
                 if (type == "cad_set_active")
                 {
                     var activation = _ownership.Select(command);
-                    string activationResponse = new JObject
+                    CadFrameCodec.Write(stream, new JObject
                     {
                         ["status"] = "success",
                         ["result"] = activation,
-                    }.ToString(Formatting.None);
-                    CadFrameCodec.Write(stream, activationResponse);
+                    }.ToString(Formatting.None));
                     return;
                 }
                 if (type != "cad_health")
@@ -351,7 +349,7 @@ namespace Seltalin.Cad.Transport
                     OrderedDispatchGate.InvokeAndWait(action => RhinoApp.InvokeOnUiThread(action), () =>
                     {
                         result = ExecuteCommand(command);
-                    }, 45000);
+                    }, OrderedDispatchGate.DefaultTimeoutMilliseconds);
                 }
                 else
                 {
@@ -364,8 +362,7 @@ namespace Seltalin.Cad.Transport
                     ["result"] = result,
                 };
 
-                var text = response.ToString(Formatting.None);
-                CadFrameCodec.Write(stream, text);
+                CadFrameCodec.Write(stream, response.ToString(Formatting.None));
             }
             catch (Exception ex)
             {
@@ -417,8 +414,7 @@ namespace Seltalin.Cad.Transport
                     ["message"] = safeMessage,
                 };
 
-                var text = response.ToString(Formatting.None);
-                CadFrameCodec.Write(stream, text);
+                CadFrameCodec.Write(stream, response.ToString(Formatting.None));
             }
             catch (Exception)
             {
@@ -449,9 +445,8 @@ namespace Seltalin.Cad.Transport
         {
             var auth = request["auth"] as JObject;
             var supplied = auth?.Value<string>("token") ?? "";
-            var expected = Token;
             var suppliedBytes = Encoding.UTF8.GetBytes(supplied);
-            var expectedBytes = Encoding.UTF8.GetBytes(expected);
+            var expectedBytes = Encoding.UTF8.GetBytes(Token);
 
             if (!CryptographicOperations.FixedTimeEquals(suppliedBytes, expectedBytes) ||
                 auth?.Value<string>("host_instance_id") != HostInstanceId)
@@ -460,13 +455,13 @@ namespace Seltalin.Cad.Transport
         public JObject Select(JObject request)
         {
             Authenticate(request);
-            var p = request["params"] as JObject ?? new JObject();
+            var parameters = request["params"] as JObject ?? new JObject();
             lock (_gate)
             {
-                var generation = p.Value<long>("generation");
+                var generation = parameters.Value<long>("generation");
                 if (generation < _generation)
                     throw new UnauthorizedAccessException("Stale native activation generation.");
-                _active = p.Value<string>("connection_id");
+                _active = parameters.Value<string>("connection_id");
                 _generation = generation;
                 return new JObject
                 {
