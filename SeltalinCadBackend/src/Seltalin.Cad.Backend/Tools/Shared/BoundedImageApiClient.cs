@@ -7,8 +7,8 @@ namespace Seltalin.Cad.Tools.Shared;
 
 internal sealed class BoundedImageApiClient
 {
-    private const long MaxResponseBytes = 50331648;
-    private const int MaxImageBytes = 8388608;
+    private const long MaxResponseBytes = ImageAssetLimits.MaxHttpResponseBytes;
+    private const int MaxImageBytes = ImageAssetLimits.MaxOutputBytes;
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromMinutes(3);
     private readonly HttpClient _httpClient;
 
@@ -218,7 +218,7 @@ internal sealed class BoundedImageApiClient
             0,
             1);
 
-        int maxResults = ReadIntOption(request.Options, "max_results", 16, 1, 30);
+        int maxResults = ReadIntOption(request.Options, "max_results", 16, 1, ImageAssetLimits.MaxOutputCount);
         bool includeInstances = ReadBooleanOption(request.Options, "instances", true);
         bool includeUnion = ReadBooleanOption(request.Options, "union_mask", true);
         if (!includeInstances && !includeUnion)
@@ -344,7 +344,7 @@ internal sealed class BoundedImageApiClient
             if (root.TryGetProperty("masks", out maskList)
                 || root.TryGetProperty("layers", out maskList))
             {
-                if (maskList.ValueKind != JsonValueKind.Array || maskList.GetArrayLength() > 30)
+                if (maskList.ValueKind != JsonValueKind.Array || maskList.GetArrayLength() > ImageAssetLimits.MaxOutputCount)
                 {
                     return InvalidResponse(operation);
                 }
@@ -408,7 +408,7 @@ internal sealed class BoundedImageApiClient
     {
         if (!root.TryGetProperty("instances", out JsonElement instanceList)
             || instanceList.ValueKind != JsonValueKind.Array
-            || instanceList.GetArrayLength() > 30)
+            || instanceList.GetArrayLength() > ImageAssetLimits.MaxOutputCount)
         {
             return InvalidResponse(ImageEditOperation.Seg);
         }
