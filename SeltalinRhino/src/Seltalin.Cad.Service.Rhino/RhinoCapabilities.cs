@@ -110,35 +110,35 @@ public sealed class RhinoMcpCapabilities : ICadCapabilitySource, ICadKnowledgeSo
         }
 
         var doc = global::Rhino.RhinoDoc.ActiveDoc;
-        var honorDryRun = !entry.ReadOnly && (!dryRun || !entry.SupportsDryRun);
-        if (honorDryRun && doc == null)
+        var appliesWrite = !entry.ReadOnly && (!dryRun || !entry.SupportsDryRun);
+        if (appliesWrite && doc == null)
         {
             throw new InvalidOperationException("No active Rhino document. Please open or create a document.");
         }
 
         // The before-set is only materialized on write calls that may apply
         // (a dry-run write is honored to a no-op, so there is nothing to diff).
-        var difHealth = includeDelta && honorDryRun && doc != null;
-        var providesHealth = includeHealth && honorDryRun && doc != null;
-        var before = (difHealth || providesHealth)
+        var providesDelta = includeDelta && appliesWrite && doc != null;
+        var providesHealth = includeHealth && appliesWrite && doc != null;
+        var before = (providesDelta || providesHealth)
             ? _functions.SnapshotObjectIds(doc!)
             : null;
 
-        var undoRecord = honorDryRun ? doc!.BeginUndoRecord($"Seltalin: {name}") : 0;
+        var undoRecord = appliesWrite ? doc!.BeginUndoRecord($"Seltalin: {name}") : 0;
         try
         {
             var result = entry.Handler(arguments) ?? new JObject();
 
-            if (difHealth || providesHealth)
+            if (providesDelta || providesHealth)
             {
                 var after = _functions.SnapshotObjectIds(doc!);
-                if (difHealth && result is JObject res)
+                if (providesDelta && result is JObject deltaResult)
                 {
-                    res["_delta"] = _functions.BuildDelta(before, after);
+                    deltaResult["_delta"] = _functions.BuildDelta(before, after);
                 }
-                if (providesHealth && result is JObject res2)
+                if (providesHealth && result is JObject healthResult)
                 {
-                    try { res2["_health"] = _functions.BuildHealth(doc!, before, after); }
+                    try { healthResult["_health"] = _functions.BuildHealth(doc!, before, after); }
                     catch { /* health probe must never fail a successful action */ }
                 }
             }
@@ -147,7 +147,7 @@ public sealed class RhinoMcpCapabilities : ICadCapabilitySource, ICadKnowledgeSo
         }
         finally
         {
-            if (honorDryRun && undoRecord != 0)
+            if (appliesWrite && undoRecord != 0)
             {
                 doc!.EndUndoRecord(undoRecord);
             }
