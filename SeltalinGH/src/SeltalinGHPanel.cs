@@ -101,9 +101,9 @@ namespace SeltalinGH
                     ShowStartupFailure(version, stage, "The installed backend returned an unsupported panel response. Update the Seltalin Rhino package.");
                     return;
                 }
-                string backendUiUrl = await panelUrlTask;
+                string panelUrl = await panelUrlTask;
                 if (_shutdown || version != _connectionVersion) return;
-                if (backendUiUrl != null) LoadPage(backendUiUrl, adapter, version);
+                if (panelUrl != null) LoadPage(panelUrl, adapter, version);
                 else ShowStartupFailure(version, stage, "The MCP adapter did not publish its panel address. Check the component's Status output before reopening this panel.", null, adapter);
                 _ = EnsureOptionalChat(endpoint.Url, endpoint.ExplicitConfigPath);
             }
@@ -271,7 +271,7 @@ namespace SeltalinGH
             }
         }
 
-        private void LoadPage(string backendUiUrl, object adapter, int version)
+        private void LoadPage(string panelUrl, object adapter, int version)
         {
             Eto.Forms.Application.Instance.AsyncInvoke(() =>
             {
@@ -281,7 +281,7 @@ namespace SeltalinGH
                 {
                     if (adapter != GetRunningAdapter()) return;
                     stage = "panel-navigation";
-                    _webView.Url = new Uri(backendUiUrl);
+                    _webView.Url = new Uri(panelUrl);
                     _connectedAdapter = adapter;
                     SetStartupError(null);
                 }

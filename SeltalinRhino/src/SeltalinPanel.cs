@@ -92,7 +92,7 @@ namespace Seltalin
             try
             {
                 var endpoint = DesktopEndpointResolver.ResolveRuntime("rhino", DefaultBackendUiUrl, "SELTALIN_RHINO_UI_URL");
-                var optionalChatUrl = adapter is null
+                var panelUrl = adapter is null
                     ? null
                     : await adapter.PanelUrl("rhino", endpoint.Url);
                 if (_disposed || version != _connectionVersion || adapter != CadTransportServerController.Adapter)
@@ -100,10 +100,10 @@ namespace Seltalin
                     return;
                 }
 
-                if (optionalChatUrl is not null)
+                if (panelUrl is not null)
                 {
                     _backendUiUri = new Uri(endpoint.Url);
-                    LoadPage(optionalChatUrl, version);
+                    LoadPage(panelUrl, version);
                     _ = EnsureOptionalChat(endpoint.Url, endpoint.ExplicitConfigPath);
                     return;
                 }
@@ -261,7 +261,7 @@ namespace Seltalin
             }
         }
 
-        private void LoadPage(string backendUiUrl, int version)
+        private void LoadPage(string panelUrl, int version)
         {
             Eto.Forms.Application.Instance.AsyncInvoke(() =>
             {
@@ -270,7 +270,7 @@ namespace Seltalin
                     return;
                 }
 
-                _webView.Url = new Uri(backendUiUrl);
+                _webView.Url = new Uri(panelUrl);
             });
         }
 
