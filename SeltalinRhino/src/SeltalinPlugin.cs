@@ -52,18 +52,16 @@ namespace Seltalin
 
         private static Icon LoadPanelIcon()
         {
-            const string resourceName = ResourceName;
-            using var stream = typeof(PluginIcons).Assembly.GetManifestResourceStream(resourceName)
-                ?? throw new InvalidOperationException($"Missing embedded icon resource {resourceName}.");
+            using var stream = typeof(PluginIcons).Assembly.GetManifestResourceStream(ResourceName)
+                ?? throw new InvalidOperationException($"Missing embedded icon resource {ResourceName}.");
             using var icon = new Icon(stream);
             return (Icon)icon.Clone();
         }
 
         private static Eto.Drawing.Icon LoadWindowIcon()
         {
-            const string resourceName = ResourceName;
-            using var stream = typeof(PluginIcons).Assembly.GetManifestResourceStream(resourceName)
-                ?? throw new InvalidOperationException($"Missing embedded icon resource {resourceName}.");
+            using var stream = typeof(PluginIcons).Assembly.GetManifestResourceStream(ResourceName)
+                ?? throw new InvalidOperationException($"Missing embedded icon resource {ResourceName}.");
             return new Eto.Drawing.Icon(stream);
         }
     }
