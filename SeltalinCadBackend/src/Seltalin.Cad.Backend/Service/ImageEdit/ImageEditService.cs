@@ -43,15 +43,13 @@ public sealed class ImageEditService
 
         try
         {
-            ImageEditResult result = request.Operation switch
+            return request.Operation switch
             {
                 ImageEditOperation.Banana => await _banana.ExecuteAsync(request, cancellationToken),
                 ImageEditOperation.Seg => await _seg.ExecuteAsync(request, cancellationToken),
                 ImageEditOperation.Upscale => await _upscale.ExecuteAsync(request, cancellationToken),
                 _ => ImageEditResult.Failed(request.Operation, "invalid_request", "Image Edit operation is invalid.")
             };
-
-            return result;
         }
         catch (ImageEditToolException exception)
         {
