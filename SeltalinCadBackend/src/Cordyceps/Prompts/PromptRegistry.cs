@@ -19,7 +19,7 @@ public sealed class PromptRegistry
     }
 
     public IEnumerable<object> ListPrompts() =>
-        _prompts.Select(pair => (object)new { name = pair.Key, description = pair.Value.Description }).ToList();
+        _prompts.Select(pair => new { name = pair.Key, description = pair.Value.Description }).ToList();
 
     public PromptContent GetPrompt(string name, Dictionary<string, string> arguments) =>
         name is not null && _prompts.TryGetValue(name, out var prompt)
