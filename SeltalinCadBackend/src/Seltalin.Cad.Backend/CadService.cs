@@ -148,9 +148,9 @@ public sealed class CadService
     private static bool IsError(JToken? raw)
     {
         if (raw is not JObject value) return false;
-        if (value["success"] is JValue { Type: JTokenType.Boolean } successField &&
+        if (value["success"] is JValue { Type: JTokenType.Boolean } &&
             !value.Value<bool>("success")) return true;
-        if (value["ok"] is JValue { Type: JTokenType.Boolean } okField && !value.Value<bool>("ok")) return true;
+        if (value["ok"] is JValue { Type: JTokenType.Boolean } && !value.Value<bool>("ok")) return true;
         return value["error"] is not null and not JValue { Type: JTokenType.Null };
     }
 }
