@@ -144,17 +144,21 @@ public class ImageEditTests : IClassFixture<ImageServices>
 
         using var malformed = new HttpListener { Prefixes = { "http://127.0.0.1:26962/" } };
         malformed.Start();
-        var answer = Task.Run(async () =>
+        // A cut-off body, and masks whose index is a string rather than a number.
+        foreach (var (operation, body) in new[] { ("banana", "{\"image\":"), ("seg", "{\"instances\":[{\"index\":\"0\"}]}") })
         {
-            var context = await malformed.GetContextAsync();
-            await context.Request.InputStream.CopyToAsync(Stream.Null);
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("{\"image\":"));
-            context.Response.Close();
-        });
-        var result = await call(Args("banana", "http://127.0.0.1:26962/", Png));
-        await answer;
-        Assert.Equal("invalid_response", result["error"].Value<string>("code"));
+            var answer = Task.Run(async () =>
+            {
+                var context = await malformed.GetContextAsync();
+                await context.Request.InputStream.CopyToAsync(Stream.Null);
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
+                context.Response.Close();
+            });
+            var result = await call(Args(operation, "http://127.0.0.1:26962/", Png, "{'prompt':'the red square'}"));
+            await answer;
+            Assert.Equal("invalid_response", result["error"].Value<string>("code"));
+        }
     }
 
     private sealed class Log : StringWriter

@@ -398,7 +398,8 @@ internal sealed class BoundedImageApiClient
         catch (Exception exception) when (
             exception is JsonException
             or FormatException
-            or ArgumentException)
+            or ArgumentException
+            or InvalidOperationException)
         {
             return InvalidResponse(operation);
         }
