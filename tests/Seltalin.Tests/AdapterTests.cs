@@ -109,8 +109,14 @@ public class AdapterTests
     public async Task ReopeningThePanelRestartsAnAdapterThatStoppedAfterItsRetries()
     {
         var (adapter, _, context) = await McpAgent.Adapter();
+        var launched = typeof(AdapterProcessHost).GetField("_process", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        var first = (System.Diagnostics.Process)launched.GetValue(adapter);
+        var output = first.StandardError;
         RhinoHost.Ui(() => Panels.ClosePanel(SeltalinPanel.PanelId));
         await StopAfterItsRetries(adapter, new Uri(context.Value<string>("control_url")).Port);
+        // The replaced process was released with its output pipes.
+        Assert.Throws<InvalidOperationException>(() => first.Id);
+        Assert.Throws<ObjectDisposedException>(() => output.Peek());
 
         RhinoHost.Ui(() => RhinoApp.RunScript("Seltalin", true));
         await PanelShows((await McpAgent.Adapter()).PanelUrl);

@@ -88,6 +88,9 @@ namespace Seltalin.Cad.Host.Rhino
                         info.Environment["SELTALIN_ADAPTER_LAUNCH_ID"] = _launchId;
                         _ownership.Reset();
                         process = Process.Start(info);
+                        _process?.StandardOutput.Dispose();
+                        _process?.StandardError.Dispose();
+                        _process?.Dispose();
                         _process = process;
                     }
                     if (process == null) throw new InvalidOperationException("The MCP adapter could not start.");
