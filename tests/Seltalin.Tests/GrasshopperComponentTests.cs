@@ -93,6 +93,7 @@ public class GrasshopperComponentTests
             using var http = new HttpClient();
             (await http.PostAsync("http://127.0.0.1:26930/mcp", new StringContent(initialize, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
             await StatusBecomes(component, status => status == Ready.Replace("No active agent", "Codex"));
+            var output = ((System.Diagnostics.Process)typeof(AdapterProcessHost).GetField("_process", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(CadTransportServerController.Adapter)).StandardError;
 
             var freshDataFolder = Path.Combine(AppContext.BaseDirectory, "fresh-local-data");
             if (Directory.Exists(freshDataFolder)) Directory.Delete(freshDataFolder, true);
@@ -100,6 +101,8 @@ public class GrasshopperComponentTests
             Solve(component, 26934);
             await StatusBecomes(component, status => status == Ready.Replace("26930", "26934"));
             Assert.StartsWith(freshDataFolder, CadTransportServerController.Adapter.EndpointFile);
+            // The stopped adapter's output pipes were released with it.
+            Assert.Throws<ObjectDisposedException>(() => output.Peek());
         }
         finally
         {

@@ -331,6 +331,8 @@ namespace Seltalin.Cad.Host.Rhino
                         if (!_process.WaitForExit(3000)) throw new InvalidOperationException("The owned MCP adapter has not stopped.");
                     }
                     catch (InvalidOperationException) when (_process.HasExited) { }
+                    _process.StandardOutput.Dispose();
+                    _process.StandardError.Dispose();
                     _process.Dispose();
                     _process = null;
                 }
